@@ -2,13 +2,6 @@ using System.Text.Json;
 
 namespace ZalneLin.Core;
 
-/// <summary>What the player does once the game window has appeared.</summary>
-public enum OnGameStart
-{
-    Minimize,
-    Close,
-}
-
 /// <summary>
 /// <c>%LOCALAPPDATA%\GALDETRA\launcher-settings.json</c> — the two choices that have to outlive a
 /// single run of the launcher.

@@ -25,9 +25,6 @@ public sealed record UpdatePlan(
         new Dictionary<string, PlannedPatch>();
 }
 
-/// <summary>A patch together with the copy it rewrites on this computer.</summary>
-public sealed record PlannedPatch(ManifestPatch Patch, string BasePath);
-
 /// <summary>Splits a manifest into what must be downloaded and what is already good.</summary>
 public static class UpdatePlanner
 {
