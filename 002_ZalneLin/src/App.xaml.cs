@@ -69,10 +69,10 @@ public partial class App : Application
             {
                 using CancellationTokenSource timeout = new(TimeSpan.FromMinutes(2)); // a stalled test render must not hang CI
                 await Task.WhenAll(model.LoadNewsAsync(timeout.Token), model.RefreshStatusAsync(timeout.Token));
-                await model.CheckAndUpdateAsync(cancellationToken: timeout.Token);
+                await model.CheckAndUpdateAsync(deep: false, timeout.Token);
             }
             else
-                model.ShowDemo(running: true);
+                model.ShowDemo(downloading: true);
             await Snapshots.SaveViewAsync(model, options.Tab, path);
         }
     }

@@ -14,8 +14,8 @@ public sealed record LaunchOptions(bool Updated, string? Screenshot, bool Live, 
         // When both switches are given, --settings wins over --notes. With neither, the News tab
         // is shown.
         LauncherTab tab = args.Contains("--settings") ? LauncherTab.Settings
-            : args.Contains("--notes") ? LauncherTab.ReleaseNotes
-            : LauncherTab.News;
+            : args.Contains("--notes") ? LauncherTab.Notes
+            : LauncherTab.Home;
         return new LaunchOptions(
             args.Contains("--updated"), Arg("--screenshot"), args.Contains("--live"), tab,
             Arg("--render"), Arg("--export-art"));

@@ -119,7 +119,7 @@ public partial class MainView : UserControl
         // Switching to home first lets the user see progress from the check, which runs after the
         // switch.
         ShowTab(LauncherTab.Home);
-        await model.CheckAndUpdateAsync(verifyFiles: true, Cancel);
+        await model.CheckAndUpdateAsync(deep: true, Cancel);
     }
 
     /// <summary>
@@ -151,7 +151,7 @@ public partial class MainView : UserControl
         }
 
         ShowTab(LauncherTab.Home);
-        await model.CheckAndUpdateAsync(verifyFiles: false, Cancel);
+        await model.CheckAndUpdateAsync(deep: false, Cancel);
     }
 
     /// <summary>Tıklanan haber kartının bağlantısını açar; kartın bağlantısı yoksa haber sayfasını açar.</summary>

@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
+using System.IO;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Windows;
@@ -48,7 +49,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
 
     private GameInstaller Installer => new(_settings.InstallDir, _downloader);
 
-    private NewsOrigin _newsOrigin = NewsOrigin.Unavailable;
+    private NewsOrigin _newsOrigin = NewsOrigin.None;
 
     private IReadOnlyList<NewsCard> _news = Array.Empty<NewsCard>();
     public IReadOnlyList<NewsCard> News { get => _news; private set => Set(ref _news, value); }
@@ -124,7 +125,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
         get => _settings.OnGameStart == OnGameStart.Close;
         set
         {
-            _settings = _settings with { OnGameStart = value ? OnGameStart.Close : OnGameStart.KeepOpen };
+            _settings = _settings with { OnGameStart = value ? OnGameStart.Close : OnGameStart.Minimize };
             SaveSettings();
             Changed(nameof(CloseOnStart));
         }
@@ -180,8 +181,8 @@ public sealed class MainViewModel : INotifyPropertyChanged
         NewsNote = origin switch
         {
             NewsOrigin.Cache => "Site şu an yanıt vermiyor; son kaydedilen haberler.",
-            NewsOrigin.Manifest => "Site şu an yanıt vermiyor; son sürümün notları.",
-            NewsOrigin.Unavailable => "Haberler şu an alınamadı. Geliştirici notları oyunsitesi.example/haberler sayfasında.",
+            NewsOrigin.ManifestNotes => "Site şu an yanıt vermiyor; son sürümün notları.",
+            NewsOrigin.None => "Haberler şu an alınamadı. Geliştirici notları oyunsitesi.example/haberler sayfasında.",
             _ => "",
         };
     }
@@ -239,12 +240,12 @@ public sealed class MainViewModel : INotifyPropertyChanged
             LatestDate = manifest.PublishedAt?.ToLocalTime().ToString("d MMMM yyyy", Turkish) ?? "—";
             // News that already came from the site or cache is left alone; only a page with no
             // news at all is filled with the fresh release notes.
-            if (_newsOrigin == NewsOrigin.Unavailable)
+            if (_newsOrigin == NewsOrigin.None)
             {
                 var fresh = Feeds.FromReleaseNotes(manifest.Version.ToString(), manifest.PublishedAt, manifest.Notes);
                 if (fresh is not null)
                 {
-                    ShowNews([fresh], NewsOrigin.Manifest);
+                    ShowNews([fresh], NewsOrigin.ManifestNotes);
                 }
             }
 
@@ -252,7 +253,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
             // starts a game download first.
             switch (SelfUpdater.Decide(LauncherVersion, manifest))
             {
-                case SelfUpdateDecision.Update:
+                case SelfUpdateDecision.Available:
                     if (await TryUpdateSelfAsync(manifest.Launcher, cancel))
                     {
                         // Returning here still runs the finally block, so the busy state is
@@ -262,7 +263,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
                     // A failed self-update falls through and the game check continues with the
                     // current launcher.
                     break;
-                case SelfUpdateDecision.TooOld:
+                case SelfUpdateDecision.Blocked:
                     // Thrown inside the try, so it ends up as the red status text instead of
                     // escaping to the caller.
                     throw new UpdateException("Bu başlatıcı çok eski. İndirme sayfasından yenisini kur.");

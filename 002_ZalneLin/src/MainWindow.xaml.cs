@@ -93,7 +93,7 @@ public partial class MainWindow : Window
         // News and status are started without awaiting so they run alongside the update check.
         _model.LoadNewsAsync(_closing.Token);
         _model.RefreshStatusAsync(_closing.Token);
-        await _model.CheckAndUpdateAsync(startup: false, _closing.Token);
+        await _model.CheckAndUpdateAsync(deep: false, _closing.Token);
     }
 
     /// <summary>Starts a fresh copy before the process exits.</summary>
@@ -114,7 +114,7 @@ public partial class MainWindow : Window
 
     void OnGameStarted(OnGameStart behaviour)
     {
-        if (behaviour == OnGameStart.CloseLauncher)
+        if (behaviour == OnGameStart.Close)
         {
             Close();
             return;
