@@ -13,17 +13,13 @@ public sealed class ManifestTests
           { "path": "{{path}}", "size": {{size}}, "sha256": "{{sha}}", "url": "{{url}}", "downloadSize": 3 }{{more}} ] }
         """;
 
-    [Theory]
-    [InlineData("[1, 2]")]
-    [InlineData("{ \"version\": \"v0.69\"")]
-    [InlineData("{ \"files\": [] }")]
-    [InlineData("{ \"version\": \"0.69\", \"files\": [] }")]
-    [InlineData("{ \"version\": \"v0.69\" }")]
-    public void Refuses_a_document_without_a_version_and_a_file_list(string json) =>
-        Assert.Throws<ManifestException>(() => GameManifest.Parse(json, Endpoints.Manifest, UrlPolicy.Galdetra));
-
-    public static TheoryData<string> BadEntries => new()
+    public static TheoryData<string> Refused => new()
     {
+        "[1, 2]",
+        "{ \"version\": \"v0.69\"",
+        "{ \"files\": [] }",
+        Document(version: "\"0.69\""),
+        "{ \"version\": \"v0.69\" }",
         Document(path: "../GALDETRA.exe"),
         Document(path: "data//a.pak"),
         Document(path: "data/./a.pak"),
@@ -39,8 +35,8 @@ public sealed class ManifestTests
     };
 
     [Theory]
-    [MemberData(nameof(BadEntries))]
-    public void Refuses_an_unsafe_or_repeated_path_a_bad_hash_a_negative_size_and_a_foreign_address(string json) =>
+    [MemberData(nameof(Refused))]
+    public void Refuses_a_bad_document_or_file_entry(string json) =>
         Assert.Throws<ManifestException>(() => GameManifest.Parse(json, Endpoints.Manifest, UrlPolicy.Galdetra));
 
     [Fact]
