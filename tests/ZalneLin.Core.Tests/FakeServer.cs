@@ -48,17 +48,18 @@ sealed class FakeServer : HttpMessageHandler
     {
         var fileEntries = files.Select(file =>
         {
-            var packed = Gzip(file.Data);
-            Bodies[$"{Launcher}files/{Sha(file.Data)}.gz"] = packed;
-            return new { path = file.Path, size = file.Data.Length, sha256 = Sha(file.Data),
-                         url = $"files/{Sha(file.Data)}.gz", downloadSize = packed.Length, compressed = true };
+            var (packed, sha) = (Gzip(file.Data), Sha(file.Data));
+            Bodies[$"{Launcher}files/{sha}.gz"] = packed;
+            return new { path = file.Path, size = file.Data.Length, sha256 = sha,
+                         url = $"files/{sha}.gz", downloadSize = packed.Length, compressed = true };
         }).ToList();
         var patchEntries = patches.Select(pair =>
         {
             var patch = Delta(pair.From, pair.To);
-            Bodies[$"{Launcher}patches/{Sha(patch)}.zst"] = patch;
-            return new { fromSha256 = Sha(pair.From), toSha256 = Sha(pair.To), url = $"patches/{Sha(patch)}.zst",
-                         size = patch.Length, sha256 = Sha(patch) };
+            var sha = Sha(patch);
+            Bodies[$"{Launcher}patches/{sha}.zst"] = patch;
+            return new { fromSha256 = Sha(pair.From), toSha256 = Sha(pair.To), url = $"patches/{sha}.zst",
+                         size = patch.Length, sha256 = sha };
         }).ToList();
         Bodies[Endpoints.Manifest.AbsoluteUri] =
             JsonSerializer.SerializeToUtf8Bytes(new { version, files = fileEntries, patches = patchEntries });
