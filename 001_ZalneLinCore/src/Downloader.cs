@@ -106,7 +106,9 @@ public sealed class Downloader {
         try {
             response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancel)
                 .ConfigureAwait(false);
-        } catch (HttpRequestException error) {
+        } catch (Exception error) when (error is HttpRequestException
+                || error is OperationCanceledException && !cancel.IsCancellationRequested) {
+            // A connect or request timeout arrives as a cancellation that the caller did not ask for.
             throw new UpdateException("İndirme sunucusuna ulaşılamadı. İnternet bağlantını kontrol et.", error);
         }
         using (response) {
@@ -136,11 +138,12 @@ public sealed class Downloader {
             // already on disk.
             long received = append ? existing : 0;
             progress?.Report(received);
-            await using Stream source = await response.Content.ReadAsStreamAsync(cancel).ConfigureAwait(false);
             await using var output = new FileStream(part, append ? FileMode.Append : FileMode.Create,
                 FileAccess.Write, FileShare.None, BufferSize, useAsync: true);
             var buffer = new byte[BufferSize];
             try {
+                // Opening the body can fail like reading it, so it sits inside the same try.
+                await using Stream source = await response.Content.ReadAsStreamAsync(cancel).ConfigureAwait(false);
                 while (true) {
                     int read = await source.ReadAsync(buffer, cancel).ConfigureAwait(false);
                     if (read == 0)

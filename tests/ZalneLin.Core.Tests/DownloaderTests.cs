@@ -34,16 +34,38 @@ public sealed class DownloaderTests : InTempFolder
         Assert.Equal($"{Address} bytes=1000-", Assert.Single(server.Log));
     }
 
-    [Fact]
-    public async Task A_failing_mirror_falls_back_to_the_main_address()
+    /// <summary>Content whose stream cannot be opened, as when the connection drops right after the headers.</summary>
+    sealed class BrokenContent : HttpContent
     {
-        var file = Entry() with { MirrorUrl = new Uri("https://ayna.oyunsitesi.example/a.gz") };
+        protected override Task SerializeToStreamAsync(Stream stream, System.Net.TransportContext? context) =>
+            throw new IOException("bağlantı koptu");
+
+        protected override bool TryComputeLength(out long length)
+        {
+            length = 0;
+            return false;
+        }
+    }
+
+    [Theory]
+    [InlineData("not found")]
+    [InlineData("connect timeout")]
+    [InlineData("broken stream")]
+    public async Task A_failing_mirror_falls_back_to_the_main_address(string failure)
+    {
+        const string mirror = "https://ayna.oyunsitesi.example/a.gz";
+        var file = Entry() with { MirrorUrl = new Uri(mirror) };
+        // A connect timeout surfaces from the handler as a TaskCanceledException around a TimeoutException.
+        if (failure == "connect timeout")
+            server.Faults[mirror] = () => throw new TaskCanceledException("zaman aşımı", new TimeoutException());
+        if (failure == "broken stream")
+            server.Faults[mirror] = () => new(System.Net.HttpStatusCode.OK) { Content = new BrokenContent() };
 
         var blob = await downloader.FetchAsync(file, BlobDir, null, default);
 
         Assert.Equal(Content, File.ReadAllBytes(blob));
         Assert.True(downloader.MirrorFailed);
-        Assert.Equal(["https://ayna.oyunsitesi.example/a.gz", Address], server.Log.Select(line => line.TrimEnd()));
+        Assert.Equal([mirror, Address], server.Log.Select(line => line.TrimEnd()));
     }
 
     [Fact]

@@ -10,7 +10,8 @@ namespace ZalneLin.Core.Tests;
 
 /// <summary>
 /// Stands in for the update server: answers from a table of addresses (404 for any other),
-/// honours Range requests, and logs each request as "address range".
+/// honours Range requests, and logs each request as "address range". An address in Faults answers
+/// with what its function gives or throws instead.
 /// </summary>
 sealed class FakeServer : HttpMessageHandler
 {
@@ -18,6 +19,7 @@ sealed class FakeServer : HttpMessageHandler
 
     public Dictionary<string, byte[]> Bodies { get; } = new();
     public List<string> Log { get; } = new();
+    public Dictionary<string, Func<HttpResponseMessage>> Faults { get; } = new();
 
     public LauncherClient Client() => new(new HttpClient(this, disposeHandler: false), UrlPolicy.Galdetra);
 
@@ -27,6 +29,8 @@ sealed class FakeServer : HttpMessageHandler
         var from = request.Headers.Range?.Ranges.Single().From;
         Log.Add($"{address} {request.Headers.Range}");
         HttpResponseMessage response;
+        if (Faults.TryGetValue(address, out var fault))
+            return Task.FromResult(fault());
         if (!Bodies.TryGetValue(address, out var body))
             response = new(HttpStatusCode.NotFound);
         else if (from is { } start)
