@@ -11,7 +11,7 @@ public sealed record LaunchOptions(bool Updated, string? Screenshot, bool Live, 
 
     public static LaunchOptions Parse(string[] args)
     {
-        // When both switches are given, --settings wins over --notes. With neither, the News tab
+        // When both switches are given, --settings wins over --notes. With neither, the home tab
         // is shown.
         LauncherTab tab = args.Contains("--settings") ? LauncherTab.Settings
             : args.Contains("--notes") ? LauncherTab.Notes

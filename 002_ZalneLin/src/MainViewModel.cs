@@ -444,12 +444,18 @@ public sealed class MainViewModel : INotifyPropertyChanged
         _game.EnableRaisingEvents = true;
         // Exited fires on a worker thread; the handler marshals to the UI thread because it sets
         // bound properties and raises events the view handles.
-        _game.Exited += (_, _) => Application.Current.Dispatcher.Invoke(() =>
+        _game.Exited += (sender, _) =>
         {
-            _game = null;
-            UpdateStartButton();
-            GameExited?.Invoke();
-        });
+            Application.Current.Dispatcher.Invoke(() =>
+            {
+                _game = null;
+                UpdateStartButton();
+                GameExited?.Invoke();
+            });
+            // Released here rather than on the UI thread: Process holds its own lock while it
+            // raises Exited, and Dispose takes the same lock.
+            ((Process)sender!).Dispose();
+        };
         UpdateStartButton();
         GameStarted?.Invoke(_settings.OnGameStart);
     }
