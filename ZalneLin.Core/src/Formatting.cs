@@ -17,8 +17,8 @@ public static class Formatting
         // Max keeps negative sizes at 0 KB.
         return bytes < gb
             ? (bytes < mb ? Math.Max(0, bytes / 1024).ToString(Turkish) + " KB"
-                          : (bytes / 1024d / 1024d).ToString("0.0", Turkish) + " MB")
-            : (bytes / 1024d / 1024d / 1024d).ToString("0.0", Turkish) + " GB";
+                          : (bytes / mb).ToString("0.0", Turkish) + " MB")
+            : (bytes / gb).ToString("0.0", Turkish) + " GB";
     }
 
     public static string Speed(double bytesPerSecond)

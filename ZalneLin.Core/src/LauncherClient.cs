@@ -65,7 +65,7 @@ public sealed class LauncherClient
     public async Task<IReadOnlyList<NewsItem>> GetNewsAsync(Uri newsUri, CancellationToken cancel)
     {
         var json = await GetNewsJsonAsync(newsUri, cancel).ConfigureAwait(false);
-        return Feeds.ParseNews(json, policy, 10);
+        return Feeds.ParseNews(json, policy, Feeds.NewsShown);
     }
 
     /// <summary>The raw news index, verbatim — for the game-side cache.</summary>

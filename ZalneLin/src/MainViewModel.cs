@@ -137,7 +137,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
         try
         {
             string json = await _client.GetNewsJsonAsync(Endpoints.News, cancel);
-            online = Feeds.ParseNews(json, UrlPolicy.Galdetra, 10);
+            online = Feeds.ParseNews(json, UrlPolicy.Galdetra, Feeds.NewsShown);
             // An empty feed is not saved, so it never overwrites the last good cached posts.
             if (online.Count > 0)
             {
