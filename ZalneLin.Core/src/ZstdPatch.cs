@@ -24,10 +24,10 @@ namespace ZalneLin.Core
             using (var stream = new FileStream(output, FileMode.Create, FileAccess.Write, FileShare.None))
                 stream.SetLength(size);
 
-            using (var @base = MemoryMappedFile.CreateFromFile(basePath, FileMode.Open, null, 0, MemoryMappedFileAccess.Read))
-            using (var bas = @base.CreateViewAccessor(0, baseLength, MemoryMappedFileAccess.Read))
-            using (var result = MemoryMappedFile.CreateFromFile(output, FileMode.Open, null, size, MemoryMappedFileAccess.ReadWrite))
-            using (var res = result.CreateViewAccessor(0, size, MemoryMappedFileAccess.ReadWrite))
+            using (var baseFile = MemoryMappedFile.CreateFromFile(basePath, FileMode.Open, null, 0, MemoryMappedFileAccess.Read))
+            using (var baseView = baseFile.CreateViewAccessor(0, baseLength, MemoryMappedFileAccess.Read))
+            using (var resultFile = MemoryMappedFile.CreateFromFile(output, FileMode.Open, null, size, MemoryMappedFileAccess.ReadWrite))
+            using (var resultView = resultFile.CreateViewAccessor(0, size, MemoryMappedFileAccess.ReadWrite))
             {
                 byte* basePointer = null, resultPointer = null;
                 ZSTD_DCtx_s* context = Methods.ZSTD_createDCtx();
@@ -35,22 +35,22 @@ namespace ZalneLin.Core
                 {
                     // Pointers are taken inside the try so the finally releases only what was
                     // actually acquired.
-                    bas.SafeMemoryMappedViewHandle.AcquirePointer(ref basePointer);
-                    res.SafeMemoryMappedViewHandle.AcquirePointer(ref resultPointer);
+                    baseView.SafeMemoryMappedViewHandle.AcquirePointer(ref basePointer);
+                    resultView.SafeMemoryMappedViewHandle.AcquirePointer(ref resultPointer);
 
                     // allow a window large enough to reach back across the whole file
                     Check(Methods.ZSTD_DCtx_setParameter(context, ZSTD_dParameter.ZSTD_d_windowLogMax, 31));
                     // The previous file acts as the prefix, so the patch must have been made
                     // against exactly these bytes; a different base gives wrong output or a zstd
                     // error.
-                    Check(Methods.ZSTD_DCtx_refPrefix(context, basePointer + bas.PointerOffset, (nuint)baseLength));
+                    Check(Methods.ZSTD_DCtx_refPrefix(context, basePointer + baseView.PointerOffset, (nuint)baseLength));
 
                     fixed (byte* patchPointer = patch)
                     {
                         // The capacity passed is the expected size, so a patch producing more
                         // fails instead of writing past the view.
                         nuint written = Check(Methods.ZSTD_decompressDCtx(
-                            context, resultPointer + res.PointerOffset, (nuint)size, patchPointer, (nuint)patch.Length));
+                            context, resultPointer + resultView.PointerOffset, (nuint)size, patchPointer, (nuint)patch.Length));
                         // A short result is rejected too, since the file already has its full
                         // length and would otherwise keep zero bytes at the end.
                         if ((long)written != size)
@@ -59,12 +59,12 @@ namespace ZalneLin.Core
 
                     // Flushing inside the try lets a failed write raise before the view is
                     // disposed.
-                    res.Flush();
+                    resultView.Flush();
                 }
                 finally
                 {
-                    if (basePointer != null) bas.SafeMemoryMappedViewHandle.ReleasePointer();
-                    if (resultPointer != null) res.SafeMemoryMappedViewHandle.ReleasePointer();
+                    if (basePointer != null) baseView.SafeMemoryMappedViewHandle.ReleasePointer();
+                    if (resultPointer != null) resultView.SafeMemoryMappedViewHandle.ReleasePointer();
                     Methods.ZSTD_freeDCtx(context);
                 }
             }
