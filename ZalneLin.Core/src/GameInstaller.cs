@@ -119,9 +119,6 @@ public sealed partial class GameInstaller(string installDir, Downloader download
 
             await downloader.FetchAsync(file, BlobDir, fileProgress, cancel).ConfigureAwait(false);
             done = started + file.DownloadSize;
-            // Cleared so the next pass of the loop starts with no patch carried over from this
-            // file.
-            patch = null; // full fetch from here on
         }
     }
 
